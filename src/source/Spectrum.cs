@@ -1,0 +1,194 @@
+using System;
+using System.Threading;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Controls;
+using System.Windows.Media.Imaging;
+using System.Runtime.ExceptionServices;
+using System.Security.Permissions;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media.Effects;
+
+namespace Emulation
+{
+    [Flags]
+    public enum KempstonFlags
+    {
+        Right = 1,
+        Left = 2,
+        Down = 4,
+        Up = 8,
+        Fire = 16,
+    }
+
+    public delegate byte[] LoaderHandler(int bytesToLoad);
+
+    public partial class Spectrum : Border, IDisposable
+    {
+        public unsafe Spectrum()
+        {
+            emulatorScreen = null;
+            forceReset = 0;
+            quitEmulation = 0;
+            screenData = null;
+            screenDataDirty = false;
+            m_RenderDelegate = new EventHandler(OnRenderTick);
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                Stop();
+                System.GC.SuppressFinalize(this);
+            }
+            else
+            {
+                Stop();
+                emulatorScreen = null;
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            System.GC.SuppressFinalize(this);
+        }
+
+        public unsafe void Start()
+        {
+            if (emulatorThread == null)
+            {
+                forceReset = 0;
+                quitEmulation = 0;
+
+                // register ourselves for the rendering event
+                CompositionTarget.Rendering += m_RenderDelegate;
+
+                // are we restarting?
+                if (emulatorScreen == null)
+                {
+                    // create a writeable bitmap
+                    PixelFormat pf = PixelFormats.Bgra32;
+                    emulatorScreen = new WriteableBitmap(320, 240, 72, 72, pf, null);
+
+                    // get a pointer to the bitmap data
+                    bytesPerScreenLine = emulatorScreen.BackBufferStride;
+                    emulatorScreen.Lock();
+                    System.IntPtr buf = emulatorScreen.BackBuffer;
+                    screenData = (uint*)buf.ToPointer();
+                    for (int i = 0; i < 320 * 240; i++)
+                    {
+                        screenData[i] = 0xffc0c0c0;
+                    }
+                    emulatorScreen.Unlock();
+
+                    // use the bitmap as the background
+                    ImageBrush brush = new ImageBrush();
+                    brush.ImageSource = emulatorScreen;
+
+                    Background = brush;
+                }
+
+                // and start the thread
+                emulatorThread = new Thread(new ThreadStart(emulatorMain));
+                emulatorThread.Start();
+            }
+        }
+
+        public void Reset()
+        {
+            forceReset = 1;
+        }
+
+        public unsafe void Stop()
+        {
+            quitEmulation = 1;
+            pCurrentUla = null;
+            pCurrentKempston = null;
+
+            // join our emulation thread
+            if (emulatorThread != null)
+            {
+                System.TimeSpan joinTime = new System.TimeSpan(0, 0, 3);
+
+                if (!emulatorThread.Join(joinTime))
+                {
+                    // thread didn't join properly: just abort it
+                    try
+                    {
+                        emulatorThread.Abort();
+                    }
+                    catch (System.Exception)
+                    {
+                    }
+                }
+
+                emulatorThread = null;
+            }
+            // deregister rendering delegate
+            CompositionTarget.Rendering -= m_RenderDelegate;
+        }
+
+        public unsafe void PressKey(int keyRow, int keyCol)
+        {
+            ULA* pUla = pCurrentUla;
+
+            if (pUla != null)
+            {
+                Resource1.KeyPress(pUla, (uint)keyRow, (uint)keyCol, true);
+            }
+        }
+
+        public unsafe void ReleaseKey(int keyRow, int keyCol)
+        {
+            ULA* pUla = pCurrentUla;
+
+            if (pUla != null)
+            {
+                Resource1.KeyPress(pUla, (uint)keyRow, (uint)keyCol, false);
+            }
+        }
+
+        public unsafe void SetKempstonStatus(KempstonFlags status)
+        {
+            Kempston* pKem = pCurrentKempston;
+
+            if (pKem != null)
+            {
+                Resource1.KempstonStatus(pKem, (byte)status);
+            }
+        }
+
+        protected void OnRenderTick(object sender, EventArgs e)
+        {
+            if (screenDataDirty)
+            {
+                emulatorScreen.Lock();
+                Int32Rect rect = new Int32Rect(0, 0, 320, 240);
+
+                emulatorScreen.AddDirtyRect(rect);
+                screenDataDirty = false;
+                emulatorScreen.Unlock();
+            }
+        }
+
+
+        private EventHandler m_RenderDelegate;
+        private WriteableBitmap emulatorScreen;
+        private unsafe uint* screenData;
+        private Thread emulatorThread;
+
+        public LoaderHandler OnLoad;
+        // threading
+        private bool screenDataDirty;
+        private int bytesPerScreenLine;
+        private int quitEmulation;
+        private int forceReset;
+
+        // emulator state
+        private unsafe ULA* pCurrentUla;
+        private unsafe Kempston* pCurrentKempston;
+    }
+}
