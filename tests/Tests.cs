@@ -10,7 +10,7 @@ public unsafe class Tests
         ula = (ULA*)NativeMemory.AllocZeroed((nuint)sizeof(ULA));
         ula->screen = (uint*)NativeMemory.AllocZeroed(320 * 240 * 4);
         ula->stride = 320 * 4;
-        Resource1.Create(ula, kem);
+        Emulator.Create(ula, kem);
     }
 
     [Fact]
@@ -33,10 +33,10 @@ public unsafe class Tests
     [Fact]
     public void PortsReachTheCpu()
     {
-        Resource1.KempstonStatus(kem, (byte)(KempstonFlags.Up | KempstonFlags.Fire));
+        Emulator.KempstonStatus(kem, (byte)(KempstonFlags.Up | KempstonFlags.Fire));
         foreach (var key in new (uint, uint)[] { (0, 0), (0, 1), (7, 0), (7, 4), (8, 0), (0, 5) })
         {
-            Resource1.KeyPress(ula, key.Item1, key.Item2, true);
+            Emulator.KeyPress(ula, key.Item1, key.Item2, true);
         }
         // in from fefe, 7efe and 1f into 9000 on, a write to the rom, then an im 2 interrupt
         Program(0x3E, 0xFE, 0xDB, 0xFE, 0x32, 0x00, 0x90, 0x3E, 0x7E, 0xDB, 0xFE, 0x32, 0x01, 0x90,
@@ -63,9 +63,9 @@ public unsafe class Tests
     {
         Run(100);
         Type((6, 1), (5, 1), (1, 0), (1, 2));
-        Resource1.KeyPress(ula, 7, 1, true);
+        Emulator.KeyPress(ula, 7, 1, true);
         Type((5, 0), (5, 0));
-        Resource1.KeyPress(ula, 7, 1, false);
+        Emulator.KeyPress(ula, 7, 1, false);
 
         // a block of the wrong flag, then the header of "test", 13 bytes run from line 10, and 10 BORDER 2
         var tape = new Queue<byte[]>(new[] { Block(0xFF, new byte[17]), Block(0, "\0test      \r\0\n\0\r\0"u8.ToArray()),
@@ -90,7 +90,7 @@ public unsafe class Tests
     private void Program(params byte[] code)
     {
         code.CopyTo(new Span<byte>(ula->memory + 0x8000, code.Length));
-        Resource1.z80ex_set_reg(ula->cpu, Resource1.Reg.PC, 0x8000);
+        Emulator.z80ex_set_reg(ula->cpu, Emulator.Reg.PC, 0x8000);
         Run(1);
     }
 
@@ -100,9 +100,9 @@ public unsafe class Tests
     {
         foreach (var key in keys)
         {
-            Resource1.KeyPress(ula, key.row, key.col, true);
+            Emulator.KeyPress(ula, key.row, key.col, true);
             Run(5);
-            Resource1.KeyPress(ula, key.row, key.col, false);
+            Emulator.KeyPress(ula, key.row, key.col, false);
             Run(5);
         }
     }
@@ -111,7 +111,7 @@ public unsafe class Tests
     {
         for (int i = 0; i < frames; i++)
         {
-            Resource1.Frame(ula, loader);
+            Emulator.Frame(ula, loader);
         }
     }
 

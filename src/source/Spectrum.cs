@@ -137,7 +137,7 @@ namespace Emulation
 
             if (pUla != null)
             {
-                Resource1.KeyPress(pUla, (uint)keyRow, (uint)keyCol, true);
+                Emulator.KeyPress(pUla, (uint)keyRow, (uint)keyCol, true);
             }
         }
 
@@ -147,7 +147,7 @@ namespace Emulation
 
             if (pUla != null)
             {
-                Resource1.KeyPress(pUla, (uint)keyRow, (uint)keyCol, false);
+                Emulator.KeyPress(pUla, (uint)keyRow, (uint)keyCol, false);
             }
         }
 
@@ -157,7 +157,7 @@ namespace Emulation
 
             if (pKem != null)
             {
-                Resource1.KempstonStatus(pKem, (byte)status);
+                Emulator.KempstonStatus(pKem, (byte)status);
             }
         }
 

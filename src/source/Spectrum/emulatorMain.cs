@@ -9,7 +9,7 @@ namespace Emulation
         {
             ULA ula = new ULA();
             Kempston kempston = new Kempston();
-            Resource1.Create(&ula, &kempston);
+            Emulator.Create(&ula, &kempston);
             ula.screen = screenData;
             ula.stride = bytesPerScreenLine;
             pCurrentUla = &ula;
@@ -20,10 +20,10 @@ namespace Emulation
             {
                 if (forceReset != 0)
                 {
-                    Resource1.z80ex_reset(ula.cpu);
+                    Emulator.z80ex_reset(ula.cpu);
                     forceReset = 0;
                 }
-                Resource1.Frame(&ula, OnLoad);
+                Emulator.Frame(&ula, OnLoad);
                 screenDataDirty = true;
 
                 // 50 frames a second
@@ -35,7 +35,7 @@ namespace Emulation
             }
             pCurrentUla = null;
             pCurrentKempston = null;
-            Resource1.z80ex_destroy(ula.cpu);
+            Emulator.z80ex_destroy(ula.cpu);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Emulation
         public Kempston* kempston;
     }
 
-    internal static unsafe class Resource1
+    internal static unsafe class Emulator
     {
         public static void KeyPress(ULA* ula, uint keyRow, uint keyCol, bool pressed)
         {
@@ -41,7 +41,7 @@ namespace Emulation
         public static void Create(ULA* ula, Kempston* kem)
         {
             var rom = new UnmanagedMemoryStream(ula->memory, 0, 16384, FileAccess.Write);
-            typeof(Resource1).Assembly.GetManifestResourceStream("rom").CopyTo(rom);
+            typeof(Emulator).Assembly.GetManifestResourceStream("rom").CopyTo(rom);
             ula->kempston = kem;
             var p = (IntPtr)ula;
             ula->cpu = z80ex_create(memRead, p, memWrite, p, portRead, p, portWrite, p, intRead, p);
