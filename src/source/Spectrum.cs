@@ -5,9 +5,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Runtime.ExceptionServices;
-using System.Security.Permissions;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media.Effects;
 
 namespace Emulation
 {
@@ -70,14 +67,12 @@ namespace Emulation
                 if (emulatorScreen == null)
                 {
                     // create a writeable bitmap
-                    PixelFormat pf = PixelFormats.Bgra32;
-                    emulatorScreen = new WriteableBitmap(320, 240, 72, 72, pf, null);
+                    emulatorScreen = new WriteableBitmap(320, 240, 72, 72, PixelFormats.Bgra32, null);
 
                     // get a pointer to the bitmap data
                     bytesPerScreenLine = emulatorScreen.BackBufferStride;
                     emulatorScreen.Lock();
-                    System.IntPtr buf = emulatorScreen.BackBuffer;
-                    screenData = (uint*)buf.ToPointer();
+                    screenData = (uint*)emulatorScreen.BackBuffer;
                     for (int i = 0; i < 320 * 240; i++)
                     {
                         screenData[i] = 0xffc0c0c0;
@@ -85,10 +80,7 @@ namespace Emulation
                     emulatorScreen.Unlock();
 
                     // use the bitmap as the background
-                    ImageBrush brush = new ImageBrush();
-                    brush.ImageSource = emulatorScreen;
-
-                    Background = brush;
+                    Background = new ImageBrush(emulatorScreen);
                 }
 
                 // and start the thread
@@ -111,9 +103,7 @@ namespace Emulation
             // join our emulation thread
             if (emulatorThread != null)
             {
-                System.TimeSpan joinTime = new System.TimeSpan(0, 0, 3);
-
-                if (!emulatorThread.Join(joinTime))
+                if (!emulatorThread.Join(new TimeSpan(0, 0, 3)))
                 {
                     // thread didn't join properly: just abort it
                     try
@@ -166,9 +156,7 @@ namespace Emulation
             if (screenDataDirty)
             {
                 emulatorScreen.Lock();
-                Int32Rect rect = new Int32Rect(0, 0, 320, 240);
-
-                emulatorScreen.AddDirtyRect(rect);
+                emulatorScreen.AddDirtyRect(new Int32Rect(0, 0, 320, 240));
                 screenDataDirty = false;
                 emulatorScreen.Unlock();
             }
